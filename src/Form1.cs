@@ -193,6 +193,8 @@ namespace BLEServer
                         {
                             for (int j = 0; j < columns; j++)
                             {
+                                // The previous cell's brush is released before a new one is made.
+                                blk.Dispose();
                                 // Matching parity of row and column gives the checkerboard.
                                 if (j % 2 == (i % 2))
                                 {
@@ -216,6 +218,7 @@ namespace BLEServer
                         {
                             for (int j = 0; j < columns; j++)
                             {
+                                blk.Dispose();
                                 // Even rows run colours 0,1,2,3 and odd rows run them in reverse
                                 // as 3,2,1,0.
                                 if (i % 2 == 0)
@@ -241,6 +244,7 @@ namespace BLEServer
                         {
                             for (int j = 0; j < columns; j++)
                             {
+                                blk.Dispose();
                                 if (i % 2 == 0)
                                 {
                                     // Even rows alternate colours 0 and 1, and odd rows alternate
@@ -260,6 +264,7 @@ namespace BLEServer
                 // Pattern 2, and any value not handled above, fills the whole area with the first
                 // colour.
                 default:
+                    blk.Dispose();
                     blk = new SolidBrush(first[0]);
                     Fig1.FillRectangle(blk, new Rectangle(0, 0, w, h));
                     break;
