@@ -24,7 +24,7 @@ namespace BLEServer
         /// </summary>
         private Guid mguid = new Guid("00001101-0000-1000-8000-00805f9b34fb");
         private BluetoothListener serverlisten;
-        private BluetoothClient server;
+        private BluetoothClient client;
         private Stream serverStream;
         byte[] rev_buf;
         bool ischeckthread = true;
@@ -99,15 +99,15 @@ namespace BLEServer
             {
 
                 Console.WriteLine(DateTime.Now.ToString("T"));
-                server = serverlisten.AcceptBluetoothClient();
+                client = serverlisten.AcceptBluetoothClient();
                 // A null client ends the accept loop for good.
-                if (server == null)
+                if (client == null)
                 {
                     break;
                 }
                 try
                 {
-                    serverStream = server.GetStream();
+                    serverStream = client.GetStream();
                     byte[] w_buf = new byte[40];
                     byte[] buf = new byte[40];
                     int total = 0;
@@ -148,8 +148,8 @@ namespace BLEServer
                 }
                 // The client is closed whether or not the exchange threw. I/O errors are swallowed
                 // so the loop can wait for the next connection.
-                server.Close();
-                server.Dispose();
+                client.Close();
+                client.Dispose();
 
             }
         }
@@ -168,22 +168,22 @@ namespace BLEServer
             return true;
         }
 
-        public void ShowPicture(int index, int w, int h, int l_w, int l_h, int b_w, int b_h, Color[] first)
+        public void ShowPicture(int index, int w, int h, int x, int y, int b_w, int b_h, Color[] colors)
         {
             this.Width = w;
             this.Height = h;
-            Location = new Point(l_w, l_h);
+            Location = new Point(x, y);
 
             int columns = 1;
             int rows = 1;
-            Graphics Fig1 = this.CreateGraphics();
-            SolidBrush blk = new SolidBrush(first[0]);
+            Graphics graphics = this.CreateGraphics();
+            SolidBrush brush = new SolidBrush(colors[0]);
             switch (index)
             {
                 case 0:
                     // The count and size checks avoid division by zero and out-of-range colour
                     // indexes. If a check fails, nothing is drawn.
-                    if (first.ToList().Count >= 2 && b_w > 0 && b_h > 0)
+                    if (colors.ToList().Count >= 2 && b_w > 0 && b_h > 0)
                     {
                         // Ceiling covers a partial block at the edge. For example, w=1920 and
                         // b_w=100 give 20 columns, and the last one is clipped.
@@ -194,23 +194,23 @@ namespace BLEServer
                             for (int j = 0; j < columns; j++)
                             {
                                 // The previous cell's brush is released before a new one is made.
-                                blk.Dispose();
+                                brush.Dispose();
                                 // Matching parity of row and column gives the checkerboard.
                                 if (j % 2 == (i % 2))
                                 {
-                                    blk = new SolidBrush(first[0]);
+                                    brush = new SolidBrush(colors[0]);
                                 }
                                 else
                                 {
-                                    blk = new SolidBrush(first[1]);
+                                    brush = new SolidBrush(colors[1]);
                                 }
-                                Fig1.FillRectangle(blk, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
                             }
                         }
                     }
                     break;
                 case 1:
-                    if (first.ToList().Count >= 4 && b_w > 0 && b_h > 0)
+                    if (colors.ToList().Count >= 4 && b_w > 0 && b_h > 0)
                     {
                         columns = Convert.ToInt16(Math.Ceiling((float)(w) / b_w));
                         rows = Convert.ToInt16(Math.Ceiling((float)(h) / b_h));
@@ -218,25 +218,25 @@ namespace BLEServer
                         {
                             for (int j = 0; j < columns; j++)
                             {
-                                blk.Dispose();
+                                brush.Dispose();
                                 // Even rows run colours 0,1,2,3 and odd rows run them in reverse
                                 // as 3,2,1,0.
                                 if (i % 2 == 0)
                                 {
-                                    blk = new SolidBrush(first[(j) % 4]);
+                                    brush = new SolidBrush(colors[(j) % 4]);
                                 }
                                 else
                                 {
-                                    blk = new SolidBrush(first[(4 - ((j) % 4) - 1)]);
+                                    brush = new SolidBrush(colors[(4 - ((j) % 4) - 1)]);
                                 }
-                                Fig1.FillRectangle(blk, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
                             }
 
                         }
                     }
                     break;
                 case 3:
-                    if (first.ToList().Count >= 4 && b_w > 0 && b_h > 0)
+                    if (colors.ToList().Count >= 4 && b_w > 0 && b_h > 0)
                     {
                         columns = Convert.ToInt16(Math.Ceiling((float)(w) / b_w));
                         rows = Convert.ToInt16(Math.Ceiling((float)(h) / b_h));
@@ -244,18 +244,18 @@ namespace BLEServer
                         {
                             for (int j = 0; j < columns; j++)
                             {
-                                blk.Dispose();
+                                brush.Dispose();
                                 if (i % 2 == 0)
                                 {
                                     // Even rows alternate colours 0 and 1, and odd rows alternate
                                     // colours 2 and 3.
-                                    blk = new SolidBrush(first[(j) % 2]);
+                                    brush = new SolidBrush(colors[(j) % 2]);
                                 }
                                 else
                                 {
-                                    blk = new SolidBrush(first[2 + ((j) % 2)]);
+                                    brush = new SolidBrush(colors[2 + ((j) % 2)]);
                                 }
-                                Fig1.FillRectangle(blk, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
                             }
 
                         }
@@ -264,13 +264,13 @@ namespace BLEServer
                 // Pattern 2, and any value not handled above, fills the whole area with the first
                 // colour.
                 default:
-                    blk.Dispose();
-                    blk = new SolidBrush(first[0]);
-                    Fig1.FillRectangle(blk, new Rectangle(0, 0, w, h));
+                    brush.Dispose();
+                    brush = new SolidBrush(colors[0]);
+                    graphics.FillRectangle(brush, new Rectangle(0, 0, w, h));
                     break;
             }
-            blk.Dispose();
-            Fig1.Dispose();
+            brush.Dispose();
+            graphics.Dispose();
         }
 
         private void notifyIcon1_MouseClick(object sender, MouseEventArgs e)
