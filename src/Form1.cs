@@ -40,30 +40,30 @@ namespace BLEServer
             var rev = rev_buf;
             // Byte 10 selects the pattern. Patterns 1 and 3 read four RGB triples from bytes
             // 23-34, pattern 2 reads one, and every other value reads two.
-            switch (Convert.ToInt16(rev[10]))
+            switch (rev[10])
             {
                 case 1:
                 case 3:
                     colors = new Color[4];
                     // Each byte is already 0-255, so FromArgb always gets valid components.
-                    colors[0] = Color.FromArgb((Convert.ToInt16(rev[23])), (Convert.ToInt16(rev[24])), (Convert.ToInt16(rev[25])));
-                    colors[1] = Color.FromArgb(Convert.ToInt16(rev[26]), Convert.ToInt16(rev[27]), Convert.ToInt16(rev[28]));
-                    colors[2] = Color.FromArgb(Convert.ToInt16(rev[29]), Convert.ToInt16(rev[30]), Convert.ToInt16(rev[31]));
-                    colors[3] = Color.FromArgb(Convert.ToInt16(rev[32]), Convert.ToInt16(rev[33]), Convert.ToInt16(rev[34]));
+                    colors[0] = Color.FromArgb(rev[23], rev[24], rev[25]);
+                    colors[1] = Color.FromArgb(rev[26], rev[27], rev[28]);
+                    colors[2] = Color.FromArgb(rev[29], rev[30], rev[31]);
+                    colors[3] = Color.FromArgb(rev[32], rev[33], rev[34]);
                     break;
                 case 2:
                     colors = new Color[1];
-                    colors[0] = Color.FromArgb((Convert.ToInt16(rev[23])), (Convert.ToInt16(rev[24])), (Convert.ToInt16(rev[25])));
+                    colors[0] = Color.FromArgb(rev[23], rev[24], rev[25]);
                     break;
                 default:
                     colors = new Color[2];
-                    colors[0] = Color.FromArgb((Convert.ToInt16(rev[23])), (Convert.ToInt16(rev[24])), (Convert.ToInt16(rev[25])));
-                    colors[1] = Color.FromArgb((Convert.ToInt16(rev[26])), (Convert.ToInt16(rev[27])), (Convert.ToInt16(rev[28])));
+                    colors[0] = Color.FromArgb(rev[23], rev[24], rev[25]);
+                    colors[1] = Color.FromArgb(rev[26], rev[27], rev[28]);
                     break;
             }
             // Six big-endian 16-bit fields follow in order: width, height, x, y, block width,
             // block height. For example, bytes 0x07 0x80 give 1920.
-            ShowPicture(Convert.ToInt16(rev[10]), Convert.ToInt16(rev[11] << 8 | rev[12]),
+            ShowPicture(rev[10], Convert.ToInt16(rev[11] << 8 | rev[12]),
             Convert.ToInt16(rev[13] << 8 | rev[14]),
             Convert.ToInt16(rev[15] << 8 | rev[16]),
             Convert.ToInt16(rev[17] << 8 | rev[18]),
@@ -183,12 +183,12 @@ namespace BLEServer
                 case 0:
                     // The count and size checks avoid division by zero and out-of-range colour
                     // indexes. If a check fails, nothing is drawn.
-                    if (colors.ToList().Count >= 2 && b_w > 0 && b_h > 0)
+                    if (colors.Length >= 2 && b_w > 0 && b_h > 0)
                     {
                         // Ceiling covers a partial block at the edge. For example, w=1920 and
                         // b_w=100 give 20 columns, and the last one is clipped.
-                        columns = Convert.ToInt16(Math.Ceiling((float)(w) / b_w));
-                        rows = Convert.ToInt16(Math.Ceiling((float)(h) / b_h));
+                        columns = Convert.ToInt16(Math.Ceiling((float)w / b_w));
+                        rows = Convert.ToInt16(Math.Ceiling((float)h / b_h));
                         for (int i = 0; i < rows; i++)
                         {
                             for (int j = 0; j < columns; j++)
@@ -204,16 +204,16 @@ namespace BLEServer
                                 {
                                     brush = new SolidBrush(colors[1]);
                                 }
-                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle(b_w * j, b_h * i, b_w, b_h));
                             }
                         }
                     }
                     break;
                 case 1:
-                    if (colors.ToList().Count >= 4 && b_w > 0 && b_h > 0)
+                    if (colors.Length >= 4 && b_w > 0 && b_h > 0)
                     {
-                        columns = Convert.ToInt16(Math.Ceiling((float)(w) / b_w));
-                        rows = Convert.ToInt16(Math.Ceiling((float)(h) / b_h));
+                        columns = Convert.ToInt16(Math.Ceiling((float)w / b_w));
+                        rows = Convert.ToInt16(Math.Ceiling((float)h / b_h));
                         for (int i = 0; i < rows; i++)
                         {
                             for (int j = 0; j < columns; j++)
@@ -223,23 +223,23 @@ namespace BLEServer
                                 // as 3,2,1,0.
                                 if (i % 2 == 0)
                                 {
-                                    brush = new SolidBrush(colors[(j) % 4]);
+                                    brush = new SolidBrush(colors[j % 4]);
                                 }
                                 else
                                 {
-                                    brush = new SolidBrush(colors[(4 - ((j) % 4) - 1)]);
+                                    brush = new SolidBrush(colors[4 - j % 4 - 1]);
                                 }
-                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle(b_w * j, b_h * i, b_w, b_h));
                             }
 
                         }
                     }
                     break;
                 case 3:
-                    if (colors.ToList().Count >= 4 && b_w > 0 && b_h > 0)
+                    if (colors.Length >= 4 && b_w > 0 && b_h > 0)
                     {
-                        columns = Convert.ToInt16(Math.Ceiling((float)(w) / b_w));
-                        rows = Convert.ToInt16(Math.Ceiling((float)(h) / b_h));
+                        columns = Convert.ToInt16(Math.Ceiling((float)w / b_w));
+                        rows = Convert.ToInt16(Math.Ceiling((float)h / b_h));
                         for (int i = 0; i < rows; i++)
                         {
                             for (int j = 0; j < columns; j++)
@@ -249,13 +249,13 @@ namespace BLEServer
                                 {
                                     // Even rows alternate colours 0 and 1, and odd rows alternate
                                     // colours 2 and 3.
-                                    brush = new SolidBrush(colors[(j) % 2]);
+                                    brush = new SolidBrush(colors[j % 2]);
                                 }
                                 else
                                 {
-                                    brush = new SolidBrush(colors[2 + ((j) % 2)]);
+                                    brush = new SolidBrush(colors[2 + j % 2]);
                                 }
-                                graphics.FillRectangle(brush, new Rectangle((b_w) * j, (b_h) * i, b_w, b_h));
+                                graphics.FillRectangle(brush, new Rectangle(b_w * j, b_h * i, b_w, b_h));
                             }
 
                         }
